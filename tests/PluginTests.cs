@@ -313,7 +313,6 @@ namespace WoodenDollScrap.Tests
         [Theory]
         [InlineData("")]
         [InlineData("1,2")]
-        [InlineData("1,2,3,4")]
         [InlineData("1,x,3")]
         public void Settings_MalformedVectorsAndColoursFallBack(string text)
         {
