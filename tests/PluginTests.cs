@@ -146,10 +146,10 @@ namespace WoodenDollScrap.Tests
             Material glow = RodPulse.SharedGlow;
             Assert.Equal(RodPulse.GlowColor * RodPulse.GlowIntensity, glow.GetColor("_EmissiveColor"));
             Assert.True(glow.IsKeywordEnabled("_EMISSION"));
-            Material wood = Host.Part("Wooden doll head").Prefab.GetComponent<MeshRenderer>().sharedMaterials[0];
-            Texture2D grain = Assert.IsType<Texture2D>(wood.GetTexture("_BaseColorMap"));
+            Material[] headMaterials = Host.Part("Wooden doll head").Prefab.GetComponent<MeshRenderer>().sharedMaterials;
+            Texture2D grain = Assert.IsType<Texture2D>(headMaterials[0].GetTexture("_BaseColorMap"));
             Assert.Equal((512, 512, TextureWrapMode.Repeat), (grain.width, grain.height, grain.wrapMode));
-            Texture2D face = Assert.IsType<Texture2D>(Host.Part("Wooden doll head").Prefab.GetComponent<MeshRenderer>().sharedMaterials[3].GetTexture("_BaseColorMap"));
+            Texture2D face = Assert.IsType<Texture2D>(headMaterials[3].GetTexture("_BaseColorMap"));
             Assert.Equal((1024, 750, TextureWrapMode.Clamp), (face.width, face.height, face.wrapMode));
 
             // Templates are borrowed once: a later round's items don't replace them.

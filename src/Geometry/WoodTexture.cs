@@ -56,7 +56,8 @@ namespace WoodenDollScrap.Geometry
             float tu = Smooth(fu - iu), tv = Smooth(fv - iv);
             float a = Lattice(iu, iv, cellsU, cellsV, seed), b = Lattice(iu + 1, iv, cellsU, cellsV, seed);
             float c = Lattice(iu, iv + 1, cellsU, cellsV, seed), d = Lattice(iu + 1, iv + 1, cellsU, cellsV, seed);
-            return (a + (b - a) * tu) + ((c + (d - c) * tu) - (a + (b - a) * tu)) * tv;
+            float bottom = a + (b - a) * tu, top = c + (d - c) * tu;
+            return bottom + (top - bottom) * tv;
         }
 
         static float Smooth(float t) { return t * t * (3f - 2f * t); }
