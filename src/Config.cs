@@ -5,7 +5,7 @@ using BepInEx.Configuration;
 using UnityEngine;
 using WoodenDollScrap.Geometry;
 
-namespace WoodenDollScrap
+namespace WoodenDollScrap.Legacy
 {
     /// <summary>Config for one spawnable part.</summary>
     internal sealed class PartConfig
