@@ -119,10 +119,9 @@ namespace WoodenDollScrap.Geometry
             // Column 887 is half of ImageWidth, so both points lie on x = 0.
             Vector2 tip = FaceLayout.ImageToHead(887f, 380f);
             Vector2 bottomTip = FaceLayout.ImageToHead(887f, 672f);
-            // 0.00020293123 equals MetresPerPixel (0.36 / 1774). For example, 165 px gives 0.0335
-            // m. These literals do not follow PatchWidth if it changes.
-            float halfTop = 165f * 0.00020293123f, halfBottom = 50f * 0.00020293123f;
-            float baseHalf = 18f * 0.00020293123f, dropHalf = 140f * 0.00020293123f;
+            // Pixel widths in metres (0.36 / 1774 per pixel). For example, 165 px gives 0.0335 m.
+            float halfTop = 165f * FaceLayout.MetresPerPixel, halfBottom = 50f * FaceLayout.MetresPerPixel;
+            float baseHalf = 18f * FaceLayout.MetresPerPixel, dropHalf = 140f * FaceLayout.MetresPerPixel;
 
             // Corner depths are measured from the head surface on the centreline at the tip row
             // and the bottom row.
