@@ -120,7 +120,7 @@ namespace WoodenDollScrap.Geometry
             Vector2 tip = FaceLayout.ImageToHead(887f, 380f);
             Vector2 bottomTip = FaceLayout.ImageToHead(887f, 672f);
             // Pixel widths in metres (0.36 / 1774 per pixel). For example, 165 px gives 0.0335 m.
-            float halfTop = 165f * FaceLayout.MetresPerPixel, halfBottom = 50f * FaceLayout.MetresPerPixel;
+            float halfWide = 165f * FaceLayout.MetresPerPixel, halfNarrow = 50f * FaceLayout.MetresPerPixel;
             float baseHalf = 18f * FaceLayout.MetresPerPixel, dropHalf = 140f * FaceLayout.MetresPerPixel;
 
             // Corner depths are measured from the head surface on the centreline at the tip row
@@ -134,31 +134,31 @@ namespace WoodenDollScrap.Geometry
             float pop = 0.008f * sk, popBase = 0.007f * sk;
             float popLow = 0.026f * sk, dropB = bottomTip.Y + 0.004f * sk;
 
-            // The outer corners are sunk by pop into the head: the wide pair (halfTop) sits at the
-            // bottom row and the narrow pair (halfBottom) at the tip row.
-            Vector3 bTop = new Vector3(-halfTop, bottomTip.Y, zBottom - pop);
-            Vector3 bBot = new Vector3(halfTop, bottomTip.Y, zBottom - pop);
-            Vector3 tR = new Vector3(halfBottom, tip.Y, zTop - pop);
-            Vector3 tL = new Vector3(-halfBottom, tip.Y, zTop - pop);
+            // The outer corners are sunk by pop into the head: the wide pair (halfWide) sits at the
+            // bottom row and the narrow pair (halfNarrow) at the tip row.
+            Vector3 bL = new Vector3(-halfWide, bottomTip.Y, zBottom - pop);
+            Vector3 bR = new Vector3(halfWide, bottomTip.Y, zBottom - pop);
+            Vector3 tR = new Vector3(halfNarrow, tip.Y, zTop - pop);
+            Vector3 tL = new Vector3(-halfNarrow, tip.Y, zTop - pop);
             // The raised ridge points: dL and dR stand out 36 mm just below the bottom row, and
             // baL and baR stand out just under the tip.
             Vector3 dL = new Vector3(-dropHalf, dropB, zBottom + popLow);
             Vector3 dR = new Vector3(dropHalf, dropB, zBottom + popLow);
             Vector3 baR = new Vector3(baseHalf, tip.Y - 0.001f, zTop + popBase);
             Vector3 baL = new Vector3(-baseHalf, tip.Y - 0.001f, zTop + popBase);
-            Vector3 bVT = new Vector3(-dropHalf * 0.96f, dropB - 0.005f * sk, zBottom + popLow - 0.004f * sk);
-            Vector3 bVB = new Vector3(dropHalf * 0.96f, dropB - 0.005f * sk, zBottom + popLow - 0.004f * sk);
+            Vector3 bVL = new Vector3(-dropHalf * 0.96f, dropB - 0.005f * sk, zBottom + popLow - 0.004f * sk);
+            Vector3 bVR = new Vector3(dropHalf * 0.96f, dropB - 0.005f * sk, zBottom + popLow - 0.004f * sk);
 
-            Vector3 normal = (bTop + bBot + tR + tL) * 0.25f + new Vector3(0f, 0f, 0.004f);
+            Vector3 normal = (bL + bR + tR + tL) * 0.25f + new Vector3(0f, 0f, 0.004f);
 
             m.AddFlatPolygon(0, new[] { dL, dR, baR, baL }, Uv, normal);
-            m.AddFlatPolygon(0, new[] { bTop, dL, baL, tL }, Uv, normal);
-            m.AddFlatPolygon(0, new[] { bBot, tR, baR, dR }, Uv, normal);
+            m.AddFlatPolygon(0, new[] { bL, dL, baL, tL }, Uv, normal);
+            m.AddFlatPolygon(0, new[] { bR, tR, baR, dR }, Uv, normal);
             m.AddFlatPolygon(0, new[] { tL, baL, baR, tR }, Uv, normal);
-            m.AddFlatPolygon(0, new[] { dL, bVT, bVB, dR }, Uv, normal);
-            m.AddFlatPolygon(0, new[] { bVT, bTop, bBot, bVB }, Uv, normal);
-            m.AddFlatPolygon(0, new[] { bTop, bVT, dL }, Uv, normal);
-            m.AddFlatPolygon(0, new[] { bBot, dR, bVB }, Uv, normal);
+            m.AddFlatPolygon(0, new[] { dL, bVL, bVR, dR }, Uv, normal);
+            m.AddFlatPolygon(0, new[] { bVL, bL, bR, bVR }, Uv, normal);
+            m.AddFlatPolygon(0, new[] { bL, bVL, dL }, Uv, normal);
+            m.AddFlatPolygon(0, new[] { bR, dR, bVR }, Uv, normal);
         }
 
         // ------------------------------------------------------------- limbs
