@@ -168,24 +168,24 @@ namespace WoodenDollScrap.Geometry
             Vector3 side = Vector3.UnitX;
             // The shoulder is at the origin only while building. Build recentres the part on its
             // bounding box afterwards.
-            Vector3 hip = Vector3.Zero;
+            Vector3 shoulder = Vector3.Zero;
 
             // Shoulder ball.
-            BallJoint(m, hip, 0.068f, side);
+            BallJoint(m, shoulder, 0.068f, side);
 
             // Upper arm: a short capsule down to the elbow.
             Vector3 dir0 = -Vector3.UnitY;
-            Vector3 sh = hip + dir0 * 0.050f, el = hip + dir0 * 0.190f;
+            Vector3 sh = shoulder + dir0 * 0.050f, el = shoulder + dir0 * 0.190f;
             // The upper arm stops 2 mm short of the elbow and the forearm starts 2 mm past it,
             // leaving a 4 mm joint gap.
             Segment(m, 0, sh, el - dir0 * 0.002f, 0.060f, 0.059f, 0.012f, 0.002f, Seg);
 
             // Forearm: continues straight down from the elbow.
-            Vector3 wrist = hip + dir0 * 0.325f;
+            Vector3 wrist = shoulder + dir0 * 0.325f;
             Segment(m, 0, el + dir0 * 0.002f, wrist, 0.059f, 0.054f, 0.012f, 0.002f, Seg);
 
             // Wrist ball joint.
-            Vector3 handC = hip + dir0 * 0.365f;
+            Vector3 handC = shoulder + dir0 * 0.365f;
             // The ball's centre is 40 mm below the forearm's end, so its 52 mm radius overlaps
             // that end by 12 mm.
             BallJoint(m, handC, 0.052f, side);
