@@ -16,7 +16,7 @@ namespace WoodenDollScrap.Geometry
         /// <summary>Builds one part, centred at the origin.</summary>
         public static MeshData Build(DollPart part)
         {
-            return Build(part, out Vector3 unused);
+            return Build(part, out _);
         }
 
         /// <summary>Builds one part centred at the origin, reporting how far the mesh was shifted.</summary>
