@@ -43,7 +43,7 @@ namespace WoodenDollScrap
             // them at the same size.
             var woodBytes = WoodTexture.GenerateRgba(WoodSize, 1337);
             woodTexture = MakeTexture("WoodenDollWood", WoodSize, WoodSize, woodBytes, TextureWrapMode.Repeat);
-            faceTexture = MakeTexture("WoodenDollFace", 1024, FaceTexture.Height,
+            faceTexture = MakeTexture("WoodenDollFace", FaceTexture.Width, FaceTexture.Height,
                 FaceTexture.GenerateRgba(woodBytes, WoodSize), TextureWrapMode.Clamp);
             humClip = BuildHumClip();
             // These must be set before EnsureMaterials runs, because it reads the glow colour and

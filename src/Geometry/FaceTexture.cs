@@ -10,7 +10,7 @@ namespace WoodenDollScrap.Geometry
     /// </summary>
     public static class FaceTexture
     {
-        const int Width = 1024;
+        public const int Width = 1024;
 
         /// <summary>The patch's height in texels at 1024 columns: 1024 * 1300 / 1774 ≈ 750.</summary>
         public const int Height = (int)(Width * FaceLayout.PatchImageHeight / FaceLayout.ImageWidth + 0.5f);
