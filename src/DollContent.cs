@@ -144,7 +144,7 @@ namespace WoodenDollScrap
             source.minDistance = 1f;
             source.maxDistance = 25f;
 
-            var physicsProp = (GrabbableObject)prefab.AddComponent<PhysicsProp>();
+            var physicsProp = prefab.AddComponent<PhysicsProp>();
             physicsProp.itemProperties = item;
             physicsProp.grabbable = true;
             physicsProp.grabbableToEnemies = true;
