@@ -39,21 +39,20 @@ namespace WoodenDollScrap
 
             foreach (PartDefinition def in PartDefinition.All)
             {
-                string section = SectionItems;
                 // Config keys are built from ItemName, so renaming a part orphans the values users
                 // already set.
                 string p = def.ItemName;
                 var cfg = new PartConfig
                 {
-                    Enabled = file.Bind(section, p + " - Enabled", true,
+                    Enabled = file.Bind(SectionItems, p + " - Enabled", true,
                         "Whether this part can spawn as scrap."),
-                    MinValue = file.Bind(section, p + " - Minimum value", 14,
+                    MinValue = file.Bind(SectionItems, p + " - Minimum value", 14,
                         "Lower end of the sell value range, before the quota's scrap multiplier (clamped 0.4-1.4). Solo/Special Delivery quota budgets: 140 / 200 / 260 / 320."),
-                    MaxValue = file.Bind(section, p + " - Maximum value", 42,
+                    MaxValue = file.Bind(SectionItems, p + " - Maximum value", 42,
                         "Upper end of the sell value range, before the quota's scrap multiplier. The Pulsating Rod is worth ~12x this part's value in Lethal Security, so keep it out of value races; a bottle braining an enemy is its best use."),
-                    Rarity = file.Bind(section, p + " - Rarity", def.DefaultRarity,
+                    Rarity = file.Bind(SectionItems, p + " - Rarity", def.DefaultRarity,
                         "Spawn weight on every moon (LethalLib converts this 0-100 weight into the per-quota-day probability the game uses). Higher = more common."),
-                    WeightLb = file.Bind(section, p + " - Weight", def.DefaultWeightLb,
+                    WeightLb = file.Bind(SectionItems, p + " - Weight", def.DefaultWeightLb,
                         "Carried weight in pounds (+5 lb with two items held, x1.5 while sprinting)."),
                     HeldPositionOffset = file.Bind(SectionModel, p + " - Held position offset", "0,0,0",
                         "Extra hand position offset in item-local metres, as \"x,y,z\"."),
